@@ -14,6 +14,7 @@ using Microsoft.Graph.Me.SendMail;
 using System.IO;
 using Microsoft.Extensions.Configuration;
 using Galravia.Communication.Models.Emails.Azure;
+using Request = Galravia.Communication.Models.Emails.Azure.Request;
 namespace Galravia.Communication.Emails
 {
     public class AzureMail

@@ -13,14 +13,10 @@ using System.Net.Mail;
 using System.Net.Mime;
 using System.Security.AccessControl;
 using Galravia.Communication.BusinessLogicLayer;
-using Galravia.Communication.BusinessLogicLayer.Emails;
 using Galravia.Communication.BusinessLogicLayer.Events;
-using Galravia.Communication.BusinessLogicLayer.Queue;
-using Galravia.Communication.BusinessLogicLayer.ReferenceData;
 using Galravia.Communication.Emails;
 using Galravia.Communication.Models;
 using Galravia.Communication.Models.Emails.SMTP;
-using Galravia.Communication.Models.EventOutput.EventProcessing;
 using Galravia.Communication.Models.Queue;
 using Attachment = System.Net.Mail.Attachment;
 
