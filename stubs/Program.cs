@@ -7,6 +7,7 @@
 // one line for it, and answers with an id made for that message.
 using System.Collections.Concurrent;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.FileProviders;
@@ -28,7 +29,7 @@ public static class StubServer
         {
             string id = Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(outbox);
-            File.WriteAllText(Path.Combine(outbox, $"{service}-{id}.json"), JsonSerializer.Serialize(new { service, id, received }, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(Path.Combine(outbox, $"{service}-{id}.json"), JsonSerializer.Serialize(new { service, id, received }, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
             Console.WriteLine($"{service}: accepted {id} for {recipients}");
             return id;
         }
