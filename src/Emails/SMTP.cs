@@ -54,13 +54,8 @@ namespace Galravia.Communication.Emails
             this.fromEmail = iconfiguration["FromEmail"];
         }
 
-        /// <summary>
-        /// This constructor leaves the Mailgun settings null, so the fallback in the outer catch
-        /// cannot build its base Uri and ends up in the final catch.
-        /// </summary>
-        public SMTP(SMTPDetails sMTPDetails, IConfiguration iconfiguration)            
+        public SMTP(SMTPDetails sMTPDetails, IConfiguration iconfiguration) : this(iconfiguration)
         {
-            configuration = iconfiguration;
             _sMTPDetails = sMTPDetails;
         }
 
@@ -221,8 +216,9 @@ namespace Galravia.Communication.Emails
                             // notice view.
                             mail.AlternateViews.Clear();
 
-                            // Attachments are downloaded and added a second time without clearing
-                            // the collection, so the support copy holds every attachment twice.
+                            // The attachments are downloaded again for the support copy, in place
+                            // of the first ones.
+                            mail.Attachments.Clear();
                             if (!string.IsNullOrWhiteSpace(queueItem.Attachment))
                             {
                                 foreach (var attchment in queueItem.Attachment.Split(','))
@@ -351,15 +347,15 @@ namespace Galravia.Communication.Emails
                     if (!string.IsNullOrWhiteSpace(queueItem.SupportEmailID))
                     {
                         // Each address after the split is sent as a separate recipient value.
-                        request.AddParameter("to", queueItem.SupportEmailID.Split(','));
+                        foreach (var x in queueItem.SupportEmailID.Split(',')) request.AddParameter("to", x);
                     }
                     if (!string.IsNullOrWhiteSpace(queueItem.SupportManager))
                     {
-                        request.AddParameter("cc", queueItem.SupportManager.Split(','));
+                        foreach (var x in queueItem.SupportManager.Split(',')) request.AddParameter("cc", x);
                     }
                     if (!string.IsNullOrWhiteSpace(queueItem.ResponsibleDeveloper))
                     {
-                        request.AddParameter("bcc", queueItem.ResponsibleDeveloper.Split(','));
+                        foreach (var x in queueItem.ResponsibleDeveloper.Split(',')) request.AddParameter("bcc", x);
                     }
                     request.AddParameter("subject", "Communication Management | " + queueItem.DomainName + "| SMTP Error");
                     request.AddParameter("html", emailContent);
