@@ -16,7 +16,7 @@ namespace Galravia.Communication.Tests
         {
             this.stub = stub;
             stub.ClearOutbox();
-            stub.Sql($"INSERT INTO EventProcessing (EventID) VALUES ('{eventID}'), ('{Guid.Empty}') ON CONFLICT DO UPDATE SET IsFailed = 0");
+            stub.Sql("INSERT INTO EventProcessing (EventID) VALUES ($p0), ($p1) ON CONFLICT DO UPDATE SET IsFailed = 0", eventID.ToString(), Guid.Empty.ToString());
         }
 
         public void Dispose() => server.Dispose();
@@ -29,7 +29,7 @@ namespace Galravia.Communication.Tests
             SupportEmailID = "support@galravia.test,desk@galravia.test", SupportManager = "manager@galravia.test", ResponsibleDeveloper = "dev@galravia.test"
         });
 
-        private long FailedEvents(Guid id) => (long)stub.Sql($"SELECT IsFailed FROM EventProcessing WHERE EventID = '{id}'");
+        private long FailedEvents(Guid id) => (long)stub.Sql("SELECT IsFailed FROM EventProcessing WHERE EventID = $p0", id.ToString());
 
         [Fact]
         public void SendDeliversTheMailWithItsAttachmentAndTheInlineImageByContentID()

@@ -66,12 +66,14 @@ namespace Galravia.Communication.Tests
             if (Directory.Exists(Outbox)) Directory.Delete(Outbox, true);
         }
 
-        public object Sql(string sql)
+        /// <summary>Runs the SQL on the test database, its values bound as $p0, $p1 and so on.</summary>
+        public object Sql(string sql, params object[] values)
         {
             using var connection = new SqliteConnection("Data Source=" + Database);
             connection.Open();
             using var command = connection.CreateCommand();
             command.CommandText = sql;
+            for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("$p" + i, values[i]);
             return command.ExecuteScalar();
         }
     }
