@@ -58,14 +58,14 @@ namespace Galravia.Communication.Emails
                             Address = email_id
                         }
                     }).ToList(),
-                    CcRecipients = requestParameters.CcRecipients.Split(',').Select(email_id => new Recipient
+                    CcRecipients = requestParameters.CcRecipients?.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(email_id => new Recipient
                     {
                         EmailAddress = new EmailAddress
                         {
                             Address = email_id
                         }
                     }).ToList(),
-                    BccRecipients = requestParameters.BccRecipients.Split(',').Select(email_id => new Recipient
+                    BccRecipients = requestParameters.BccRecipients?.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(email_id => new Recipient
                     {
                         EmailAddress = new EmailAddress
                         {
@@ -88,7 +88,7 @@ namespace Galravia.Communication.Emails
                     {
                         var fs = System.IO.File.ReadAllBytes(files);
                         FileInfo fi = new FileInfo(files);
-                        var attachmentItem = new Microsoft.Graph.Me.Messages.Item.Attachments.CreateUploadSession.CreateUploadSessionPostRequestBody
+                        var attachmentItem = new Microsoft.Graph.Users.Item.Messages.Item.Attachments.CreateUploadSession.CreateUploadSessionPostRequestBody
                         {
                             AttachmentItem = new AttachmentItem
                             {
@@ -98,7 +98,7 @@ namespace Galravia.Communication.Emails
                             },
                         };
                         var uploadSession = await graphClient
-                            .Me
+                            .Users[requestParameters.From]
                             .Messages[msgResult.Id]
                             .Attachments
                             .CreateUploadSession
@@ -115,14 +115,11 @@ namespace Galravia.Communication.Emails
                         }
                     }
                     // Send the email
-                    var requestBody = new SendMailPostRequestBody
-                    {
-                        Message = message
-                    };
                     await graphClient
-                    .Me
-                    .SendMail
-                    .PostAsync(requestBody);
+                    .Users[requestParameters.From]
+                    .Messages[msgResult.Id]
+                    .Send
+                    .PostAsync();
                 }
                 else
                 {
