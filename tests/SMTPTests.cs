@@ -21,7 +21,9 @@ namespace Galravia.Communication.Tests
 
         public void Dispose() => server.Dispose();
 
-        private string Send(string to, string extras = null) => new Emails.SMTP(new SMTPDetails { Host = "127.0.0.1", Port = server.Configuration.Port }, stub.Configuration).Send(new QueueItem
+        private Emails.SMTP Smtp(SimpleSmtpServer through) => new Emails.SMTP(new SMTPDetails { Host = "127.0.0.1", Port = through.Configuration.Port }, stub.Configuration);
+
+        private string Send(string to, string extras = null, Emails.SMTP smtp = null) => (smtp ?? Smtp(server)).Send(new QueueItem
         {
             DomainName = "Galravia", From = "hr@galravia.test", To = to, Subject = "Welcome", Body = "<p>Welcome</p><img src=\"cid:logo\">",
             Attachment = stub.Link("agenda.txt", "Agenda"), InlineImages = $"[{{\"ContentID\":\"logo\",\"Link\":\"{stub.Link("logo.png", "png")}\"}}]",
@@ -42,6 +44,18 @@ namespace Galravia.Communication.Tests
             Assert.Contains("Content-Type: image/png\r\nContent-Transfer-Encoding: base64\r\nContent-ID: <logo>", mail.Data);
             Assert.Contains("name=agenda.txt", mail.Data);
             Assert.Equal(0, FailedEvents(eventID));
+        }
+
+        [Fact]
+        public void EachInstanceSendsThroughTheServerItWasBuiltWith()
+        {
+            using var other = Configuration.Configure().WithAddress(System.Net.IPAddress.Loopback).WithRandomPort().Build();
+            var smtp = Smtp(server);
+            Smtp(other);
+
+            Assert.Equal("\"E-mail sent successfully\"", Send("ana@galravia.test", smtp: smtp));
+            Assert.Single(server.ReceivedEmail);
+            Assert.Empty(other.ReceivedEmail);
         }
 
         [Fact]

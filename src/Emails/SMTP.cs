@@ -29,10 +29,9 @@ namespace Galravia.Communication.Emails
     public class SMTP
     {
         /// <summary>
-        /// This field is static and the second constructor overwrites it, so the last SMTP instance
-        /// built decides the server for every instance.
+        /// The server details that the second constructor gives this instance.
         /// </summary>
-        public static SMTPDetails? _sMTPDetails;
+        public SMTPDetails? _sMTPDetails;
         private IConfiguration configuration;
         private string mailgunAPI;
 
@@ -42,8 +41,7 @@ namespace Galravia.Communication.Emails
         private string fromEmail;
 
         /// <summary>
-        /// This constructor leaves _sMTPDetails unchanged, so Send relies on server details set by
-        /// an earlier SMTPDetails construction.
+        /// This constructor sets no server details, so Send needs the constructor that takes them.
         /// </summary>
         public SMTP(IConfiguration iconfiguration)
         {
@@ -67,7 +65,7 @@ namespace Galravia.Communication.Emails
                 Guid eventID = Guid.Empty;
                 try
                 {
-                    MailMessage mail = new MailMessage();
+                    using MailMessage mail = new MailMessage();
 
                     // An empty From falls back to the SMTP user name.
                     mail.From = new MailAddress(string.IsNullOrWhiteSpace(queueItem.From) ? _sMTPDetails.UserName : queueItem.From);
@@ -158,7 +156,7 @@ namespace Galravia.Communication.Emails
                                     image.ContentId = inlineImage.ContentID;
                                     av1.LinkedResources.Add(image);
                                 }
-                                catch { }
+                                catch { throw; }
                             }
                         }
 
@@ -187,8 +185,6 @@ namespace Galravia.Communication.Emails
                         try
                         {
                             smtpClient.Send(mail);
-                            // _response is static, so concurrent sends overwrite each other's
-                            // result.
                             _response = JsonConvert.SerializeObject("E-mail sent successfully");
                         }
                         catch (System.Exception ex2)
@@ -214,10 +210,12 @@ namespace Galravia.Communication.Emails
 
                             // The original view is removed so the resent mail holds only the
                             // notice view.
+                            foreach (var view in mail.AlternateViews) view.Dispose();
                             mail.AlternateViews.Clear();
 
                             // The attachments are downloaded again for the support copy, in place
                             // of the first ones.
+                            foreach (var file in mail.Attachments) file.Dispose();
                             mail.Attachments.Clear();
                             if (!string.IsNullOrWhiteSpace(queueItem.Attachment))
                             {
@@ -270,7 +268,7 @@ namespace Galravia.Communication.Emails
                                             image.ContentId = inlineImage.ContentID;
                                             av1.LinkedResources.Add(image);
                                         }
-                                        catch { }
+                                        catch { throw; }
                                     }
                                 }
                             }
@@ -362,8 +360,6 @@ namespace Galravia.Communication.Emails
                     request.Method = Method.POST;
                     var response = client.Execute(request);
                 }
-                // Returns the shared static _response, which another thread may have changed in
-                // the meantime.
                 return _response;
             }
             catch (Exception ex3)
@@ -374,6 +370,10 @@ namespace Galravia.Communication.Emails
             }
         }
 
+        /// <summary>
+        /// The result of the last Send on this thread; sends on other threads keep their own.
+        /// </summary>
+        [ThreadStatic]
         public static string _response = string.Empty;
     }
 }
