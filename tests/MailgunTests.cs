@@ -48,7 +48,11 @@ namespace Galravia.Communication.Tests
         {
             string ics = stub.Link("invite.ics", "BEGIN:VCALENDAR\r\nMETHOD:REQUEST\r\nBEGIN:VEVENT\r\nSUMMARY:Training\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
 
-            var response = Send(new RequestParameters { from = "HR <hr@galravia.test>", to = new[] { "ana@galravia.test" }, subject = subject, html = "<p>Invite</p>", attachment = new[] { ics } }, asAttachment);
+            var response = Send(new RequestParameters
+            {
+                from = "HR <hr@galravia.test>", to = new[] { "ana@galravia.test" }, subject = subject, html = "<p>Invite</p><img src=\"cid:companylogo\">",
+                attachment = new[] { ics, stub.Link("agenda.txt", "Agenda") }, inline = new List<InlineImage> { new InlineImage { ContentID = "companylogo", Link = stub.Link("logo.png", "png") } }
+            }, asAttachment);
 
             var received = Assert.Single(stub.Received("mailgun"));
             Assert.Equal("Queued. Thank you.", response.message);
@@ -57,6 +61,22 @@ namespace Galravia.Communication.Tests
             var calendar = Assert.Single(received["parts"].AsArray(), p => (string)p["type"] == "text/calendar");
             Assert.Equal(partMethod, (string)calendar["method"]);
             Assert.Equal(calendarMethod, (string)calendar["calendarMethod"]);
+            var fileNames = received["parts"].AsArray().Select(p => (string)p["fileName"]).ToList();
+            Assert.Contains("agenda.txt", fileNames);
+            Assert.Contains("companylogo.png", fileNames);
+        }
+
+        [Fact]
+        public void AnInlineImageWithNoHtmlToShowItFailsTheSend()
+        {
+            var request = new RequestParameters
+            {
+                from = "hr@galravia.test", to = new[] { "ana@galravia.test" }, text = "Welcome",
+                inline = new List<InlineImage> { new InlineImage { ContentID = "companylogo", Link = stub.Link("logo.png", "png") } }
+            };
+
+            Assert.ThrowsAny<Exception>(() => Send(request));
+            Assert.Empty(stub.Received("mailgun"));
         }
 
         [Fact]

@@ -109,7 +109,7 @@ namespace Galravia.Communication.Emails
                     }
                     catch
                     {
-
+                        throw;
                     }
                 }
                 if (IsICSattachment)
@@ -117,9 +117,9 @@ namespace Galravia.Communication.Emails
                     request.AddFile("message", Encoding.UTF8.GetBytes(BuildMimeContent(
                       request.Parameters.Find(p => p.Name == "from").Value.ToString(),
                       request.Parameters.Find(p => p.Name == "subject").Value.ToString(),
+                      (request.Parameters.Find(p => p.Name == "text") ?? request.Parameters.Find(p => p.Name == "html")).Value.ToString(),
                       request.Parameters.Find(p => p.Name == "html").Value.ToString(),
-                      request.Parameters.Find(p => p.Name == "html").Value.ToString(),
-                      icsContent.ToString())), "message.mime");
+                      icsContent.ToString(), request.Files)), "message.mime");
                 }
                 request.Method = Method.POST;
 
@@ -156,7 +156,7 @@ namespace Galravia.Communication.Emails
             }
             return mimeType;
         }
-        private string  BuildMimeContent(string From,string Subject,string TextBody,string HtmlBody,string CalendarInvite)
+        private string  BuildMimeContent(string From,string Subject,string TextBody,string HtmlBody,string CalendarInvite,List<FileParameter> Files)
         {
             var textPart = new TextPart("plain") { Text = TextBody };
             var htmlPart = new TextPart("html") { Text = HtmlBody };
@@ -167,7 +167,7 @@ namespace Galravia.Communication.Emails
 
             string cancel = "Training Cancelled";
             bool isCancel = Subject.IndexOf(cancel, StringComparison.OrdinalIgnoreCase) >= 0;
-            var mixed = alternative;
+            var mixed = new Multipart("mixed") { alternative };
             if (!string.IsNullOrWhiteSpace(CalendarInvite))
             { // non-empty calendar invite
                 if (_IsCalendarInviteasEmailAttachment)
@@ -213,15 +213,28 @@ namespace Galravia.Communication.Emails
                     {
                         calendarPart.ContentType.Parameters.Add("method", "REQUEST");
                     }
-                    mixed.Add(calendarPart);
+                    alternative.Add(calendarPart);
                 }
+            }
+            // The other attachments and the inline images go in the message too, as the MIME
+            // endpoint reads nothing else.
+            foreach (var file in Files)
+            {
+                var content = new MemoryStream();
+                file.Writer(content);
+                content.Position = 0;
+                mixed.Add(new MimePart(file.ContentType ?? GetMimeType(file.FileName))
+                {
+                    Content = new MimeContent(content),
+                    ContentDisposition = new ContentDisposition(file.Name),
+                    ContentId = file.FileName,
+                    ContentTransferEncoding = ContentEncoding.Base64,
+                    FileName = file.FileName
+                });
             }
             var message = new MimeMessage()
             {
-                Body = new Multipart("mixed")
-                    {
-                        mixed
-                    },
+                Body = mixed,
                 Subject = Subject
             };
             string displayName = "";
