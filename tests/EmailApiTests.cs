@@ -32,9 +32,9 @@ namespace Galravia.Communication.Tests
             Assert.Contains("message_id", output);
             Assert.Equal("ana@galravia.test", (string)received["mail"]["personalizations"][0]["recipient"]);
             Assert.Equal("<p>Welcome</p>", (string)received["mail"]["content"]);
-            Assert.Equal("agenda.txt", (string)received["attachments"][0]["fileName"]);
-            Assert.Equal(6, (int)received["attachments"][0]["size"]);
-            Assert.Null(received["attachments"][1]);
+            var attachment = Assert.Single(received["attachments"].AsArray());
+            Assert.Equal("agenda.txt", (string)attachment["fileName"]);
+            Assert.Equal(6, (int)attachment["size"]);
         }
 
         [Fact]

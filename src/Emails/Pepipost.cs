@@ -39,8 +39,7 @@ namespace Galravia.Communication.Emails
                 request.AddHeader("Content-Type", "application/json");
                 request.Resource = "sendEmail";
                 // The array is sized to every entry of requestFiles, but only entries keyed
-                // "attachment" that download and read without error are filled, so later slots can
-                // stay null.
+                // "attachment" that download are filled; it is cut to those after the loop.
                 requestParameters.attachments = new Attachment[requestFiles.Count];
                 string FileName = string.Empty;
                 int i = 0;
@@ -48,8 +47,8 @@ namespace Galravia.Communication.Emails
                 {
                     try
                     {
-                        // A failed download or read is swallowed by the empty catch, so that file
-                        // is left out and the send still goes ahead.
+                        // A link that can't be downloaded is left out; a file that can't be read
+                        // fails the send.
                         using (var commonFunctions = new CommonFunctions(configuration))
                         {
                             FileName = commonFunctions.DownloadFile(file.value);
@@ -71,8 +70,9 @@ namespace Galravia.Communication.Emails
                             i = i + 1;
                         }
                     }
-                    catch { }
+                    catch { throw; }
                 }
+                requestParameters.attachments = requestParameters.attachments.Take(i).ToArray();
                 try
                 {
                     request.AddParameter("application/json", JsonConvert.SerializeObject(requestParameters), ParameterType.RequestBody);
