@@ -60,9 +60,9 @@ namespace Galravia.Communication.Emails
                 var sendGridCustomArguments = new Dictionary<string, string>();
                 if (!string.IsNullOrEmpty(queue.Tags))
                 {
-                    // ToDictionary throws on a repeated tag, and a tag equal to one of the fixed
-                    // Domain, Event or Template keys makes the Add calls below throw.
-                    sendGridCustomArguments = queue.Tags.Split(',').Select(tag => tag).ToDictionary(x => x, x => "true");
+                    // A repeated tag is kept once; a tag equal to one of the fixed Domain, Event or
+                    // Template keys makes the Add calls below throw.
+                    sendGridCustomArguments = queue.Tags.Split(',').Select(tag => tag).Distinct().ToDictionary(x => x, x => "true");
                 }
                 sendGridCustomArguments.Add("Domain:" + queue.DomainName, "true");
                 sendGridCustomArguments.Add("Event:" + queue.EventIdentifier, "true");
@@ -125,7 +125,7 @@ namespace Galravia.Communication.Emails
                                     });
 
                             }
-                            catch { }
+                            catch { throw; }
                         }
                     }
 
@@ -166,7 +166,7 @@ namespace Galravia.Communication.Emails
                                     });
 
                             }
-                            catch { }
+                            catch { throw; }
                         }
                     }
                 }
