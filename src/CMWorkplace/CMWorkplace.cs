@@ -104,19 +104,19 @@ namespace Galravia.Communication.CMWorkplace
                                     contentType = "application/octet-stream";
                                 }
                                 // Each file is added as a multipart part named "attachment", and a
-                                // file that fails to download is skipped.
+                                // link that can't be downloaded is skipped.
                                 request.AddFile("attachment", fileLocation, contentType);
                             }
                         }
-                        catch { }
+                        catch { throw; }
                     }
                 }
 
                 request.Method = Method.POST;
 
 
-                // An HTTP error status does not throw here, so only transport exceptions reach the
-                // support notice.
+                // An HTTP error status does not throw here, so only exceptions, such as an attachment
+                // that can't be added, reach the support notice.
                 var response = cMClient.Execute(request);
                 output = response.Content;
             }
