@@ -61,7 +61,7 @@ namespace Galravia.Communication.Emails
         {
             try
             {
-                string FileName = "";
+                string fileLocation = "";
                 Guid eventID = Guid.Empty;
                 try
                 {
@@ -82,7 +82,7 @@ namespace Galravia.Communication.Emails
                     mail.Subject = queueItem.Subject;
                     // The HTML body is sent as an alternate view so linked inline images can be
                     // attached to it by Content-ID.
-                    AlternateView av1 = AlternateView.CreateAlternateViewFromString(queueItem.Body, null, MediaTypeNames.Text.Html);
+                    AlternateView htmlView = AlternateView.CreateAlternateViewFromString(queueItem.Body, null, MediaTypeNames.Text.Html);
                     if (!string.IsNullOrWhiteSpace(queueItem.CC))
                     {
                         foreach (var x in queueItem.CC.Split(','))
@@ -105,16 +105,16 @@ namespace Galravia.Communication.Emails
                     }
                     if (!string.IsNullOrWhiteSpace(queueItem.Attachment))
                     {
-                        foreach (var attchment in queueItem.Attachment.Split(','))
+                        foreach (var attachment in queueItem.Attachment.Split(','))
                         {
                             using (var commonFunctions = new CommonFunctions(configuration))
                             {
-                                // FileName is reused across loops and holds the last download.
-                                FileName = commonFunctions.DownloadFile(attchment);
+                                // fileLocation is reused across loops and holds the last download.
+                                fileLocation = commonFunctions.DownloadFile(attachment);
                             }
-                            if (!string.IsNullOrWhiteSpace(FileName))
+                            if (!string.IsNullOrWhiteSpace(fileLocation))
                             {
-                                mail.Attachments.Add(new Attachment(FileName));
+                                mail.Attachments.Add(new Attachment(fileLocation));
                             }
                         }
                     }
@@ -124,18 +124,17 @@ namespace Galravia.Communication.Emails
                         {
                             using (var commonFunctions = new CommonFunctions(configuration))
                             {
-                                FileName = commonFunctions.DownloadFile(inlineImage.Link);
+                                fileLocation = commonFunctions.DownloadFile(inlineImage.Link);
                             }
-                            if (!string.IsNullOrWhiteSpace(FileName))
+                            if (!string.IsNullOrWhiteSpace(fileLocation))
                             {
                                 try
                                 {
-                                    string fileName = Path.GetFileName(FileName);
-                                    string fileExtension = Path.GetExtension(FileName);
+                                    string fileExtension = Path.GetExtension(fileLocation);
 
                                     // Only jpg, jpeg, png, gif and tiff get an explicit type.
                                     // Other extensions keep the LinkedResource default type.
-                                    LinkedResource image = new LinkedResource(FileName);
+                                    LinkedResource image = new LinkedResource(fileLocation);
                                     if (fileExtension.Equals(".JPG", StringComparison.OrdinalIgnoreCase) || fileExtension.Equals(".JPEG", StringComparison.OrdinalIgnoreCase))
                                     {
                                         image.ContentType = new System.Net.Mime.ContentType("image/jpeg");
@@ -154,7 +153,7 @@ namespace Galravia.Communication.Emails
                                     }
 
                                     image.ContentId = inlineImage.ContentID;
-                                    av1.LinkedResources.Add(image);
+                                    htmlView.LinkedResources.Add(image);
                                 }
                                 catch { throw; }
                             }
@@ -162,7 +161,7 @@ namespace Galravia.Communication.Emails
 
                     }
 
-                    mail.AlternateViews.Add(av1);
+                    mail.AlternateViews.Add(htmlView);
 
 
                     mail.IsBodyHtml = true;
@@ -187,7 +186,7 @@ namespace Galravia.Communication.Emails
                             smtpClient.Send(mail);
                             _response = JsonConvert.SerializeObject("E-mail sent successfully");
                         }
-                        catch (System.Exception ex2)
+                        catch (System.Exception sendException)
                         {
                             using (var eventProcessing_BL = new EventProcessing_BL(configuration, ""))
                             {
@@ -197,7 +196,7 @@ namespace Galravia.Communication.Emails
                                     // failure flag is recorded.
                                     if (Guid.TryParse(queueItem.Extras, out eventID))
                                     {
-                                        eventProcessing_BL.UpdateFailFlag(eventID, ex2.Message);
+                                        eventProcessing_BL.UpdateFailFlag(eventID, sendException.Message);
                                     }
                                 }
                                 catch { }
@@ -205,7 +204,7 @@ namespace Galravia.Communication.Emails
 
                             // The support notice puts the serialized exception above the original
                             // body, so support see both the error and what was meant to be sent.
-                            av1 = AlternateView.CreateAlternateViewFromString("<div style='background: white;margin: 0;'><table width='600' cellspacing='0' cellpadding='0' Align='center' style='color: black;font-family:Arial;box-sizing: border-box;border: 0;outline: none;line-height: normal;width: 600px;margin: 0 auto;background:#f5f5f5;max-width: 100%;'>Dear Support, <br> Below Email is not deliver to user. Following is the reason for the same: <br> " + JsonConvert.SerializeObject(ex2) + "</p></div><br>" + queueItem.Body, null, MediaTypeNames.Text.Html);
+                            htmlView = AlternateView.CreateAlternateViewFromString("<div style='background: white;margin: 0;'><table width='600' cellspacing='0' cellpadding='0' Align='center' style='color: black;font-family:Arial;box-sizing: border-box;border: 0;outline: none;line-height: normal;width: 600px;margin: 0 auto;background:#f5f5f5;max-width: 100%;'>Dear Support, <br> Below Email is not deliver to user. Following is the reason for the same: <br> " + JsonConvert.SerializeObject(sendException) + "</p></div><br>" + queueItem.Body, null, MediaTypeNames.Text.Html);
 
 
                             // The original view is removed so the resent mail holds only the
@@ -219,15 +218,15 @@ namespace Galravia.Communication.Emails
                             mail.Attachments.Clear();
                             if (!string.IsNullOrWhiteSpace(queueItem.Attachment))
                             {
-                                foreach (var attchment in queueItem.Attachment.Split(','))
+                                foreach (var attachment in queueItem.Attachment.Split(','))
                                 {
                                     using (var commonFunctions = new CommonFunctions(configuration))
                                     {
-                                        FileName = commonFunctions.DownloadFile(attchment);
+                                        fileLocation = commonFunctions.DownloadFile(attachment);
                                     }
-                                    if (!string.IsNullOrWhiteSpace(FileName))
+                                    if (!string.IsNullOrWhiteSpace(fileLocation))
                                     {
-                                        mail.Attachments.Add(new Attachment(FileName));
+                                        mail.Attachments.Add(new Attachment(fileLocation));
                                     }
                                 }
                             }
@@ -238,16 +237,15 @@ namespace Galravia.Communication.Emails
                                 {
                                     using (var commonFunctions = new CommonFunctions(configuration))
                                     {
-                                        FileName = commonFunctions.DownloadFile(inlineImage.Link);
+                                        fileLocation = commonFunctions.DownloadFile(inlineImage.Link);
                                     }
-                                    if (!string.IsNullOrWhiteSpace(FileName))
+                                    if (!string.IsNullOrWhiteSpace(fileLocation))
                                     {
                                         try
                                         {
-                                            string fileName = Path.GetFileName(FileName);
-                                            string fileExtension = Path.GetExtension(FileName);
+                                            string fileExtension = Path.GetExtension(fileLocation);
 
-                                            LinkedResource image = new LinkedResource(FileName);
+                                            LinkedResource image = new LinkedResource(fileLocation);
                                             if (fileExtension.Equals(".JPG", StringComparison.OrdinalIgnoreCase) || fileExtension.Equals(".JPEG", StringComparison.OrdinalIgnoreCase))
                                             {
                                                 image.ContentType = new System.Net.Mime.ContentType("image/jpeg");
@@ -266,14 +264,14 @@ namespace Galravia.Communication.Emails
                                             }
 
                                             image.ContentId = inlineImage.ContentID;
-                                            av1.LinkedResources.Add(image);
+                                            htmlView.LinkedResources.Add(image);
                                         }
                                         catch { throw; }
                                     }
                                 }
                             }
 
-                            mail.AlternateViews.Add(av1);
+                            mail.AlternateViews.Add(htmlView);
                             // The original recipients are replaced: support go in To, managers in
                             // CC and developers in BCC.
                             mail.To.Clear();
@@ -358,15 +356,15 @@ namespace Galravia.Communication.Emails
                     request.AddParameter("subject", "Communication Management | " + queueItem.DomainName + "| SMTP Error");
                     request.AddParameter("html", emailContent);
                     request.Method = Method.POST;
-                    var response = client.Execute(request);
+                    client.Execute(request);
                 }
                 return _response;
             }
-            catch (Exception ex3)
+            catch (Exception fallbackException)
             {
                 // A failure inside the Mailgun fallback ends up here and is returned as text
                 // instead of being thrown.
-                return _response = "SMTP : " + ex3.Message.ToString();
+                return _response = "SMTP : " + fallbackException.Message;
             }
         }
 
