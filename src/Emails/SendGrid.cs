@@ -43,18 +43,15 @@ namespace Galravia.Communication.Emails
                 var message = new SendGridMessage();
                 // To must not be null, because it is split with no check; addresses are not
                 // trimmed, so a space after a comma stays in the address.
-                var TO = queue.To.Split(',').Select(to => new EmailAddress(to)).ToList();
-                message.AddTos(TO);
+                message.AddTos(queue.To.Split(',').Select(to => new EmailAddress(to)).ToList());
                 if (!string.IsNullOrEmpty(queue.CC))
                 {
-                    var CC = queue.CC.Split(',').Select(cc => new EmailAddress(cc)).ToList();
-                    message.AddCcs(CC);
+                    message.AddCcs(queue.CC.Split(',').Select(cc => new EmailAddress(cc)).ToList());
                 }
 
                 if (!string.IsNullOrEmpty(queue.BCC))
                 {
-                    var BCC = queue.BCC.Split(',').Select(bcc => new EmailAddress(bcc)).ToList();
-                    message.AddBccs(BCC);
+                    message.AddBccs(queue.BCC.Split(',').Select(bcc => new EmailAddress(bcc)).ToList());
                 }
 
                 var sendGridCustomArguments = new Dictionary<string, string>();
@@ -62,7 +59,7 @@ namespace Galravia.Communication.Emails
                 {
                     // A repeated tag is kept once; a tag equal to one of the fixed Domain, Event or
                     // Template keys makes the Add calls below throw.
-                    sendGridCustomArguments = queue.Tags.Split(',').Select(tag => tag).Distinct().ToDictionary(x => x, x => "true");
+                    sendGridCustomArguments = queue.Tags.Split(',').Distinct().ToDictionary(x => x, x => "true");
                 }
                 sendGridCustomArguments.Add("Domain:" + queue.DomainName, "true");
                 sendGridCustomArguments.Add("Event:" + queue.EventIdentifier, "true");
@@ -75,18 +72,6 @@ namespace Galravia.Communication.Emails
                 message.AddContent(MimeType.Html, queue.Body);
 
 
-                var inlineImages = new List<Models.Emails.InlineImage>();
-                if (!string.IsNullOrEmpty(queue.Attachment))
-                {
-                    var attachments = queue.Attachment.Split(',');
-
-                }
-
-                if (!string.IsNullOrEmpty(queue.InlineImages))
-                {
-                    // This list is never read; the loop below deserializes the JSON again.
-                    inlineImages = JsonConvert.DeserializeObject<List<Models.Emails.InlineImage>>(queue.InlineImages);
-                }
                 var sendGridAttachments = new List<global::SendGrid.Helpers.Mail.Attachment>();
 
                 if (!string.IsNullOrEmpty(queue.InlineImages))
