@@ -41,9 +41,7 @@ namespace Galravia.Communication.Emails
         {
             try
             {
-                var response = string.Empty;
                 bool IsICSattachment = false;
-                string calenderAttachmentValue = string.Empty;
                 string icsContent = string.Empty;
                 foreach (var x in requestFiles)
                 {
@@ -119,7 +117,7 @@ namespace Galravia.Communication.Emails
                       request.Parameters.Find(p => p.Name == "subject").Value.ToString(),
                       (request.Parameters.Find(p => p.Name == "text") ?? request.Parameters.Find(p => p.Name == "html")).Value.ToString(),
                       request.Parameters.Find(p => p.Name == "html").Value.ToString(),
-                      icsContent.ToString(), request.Files)), "message.mime");
+                      icsContent, request.Files)), "message.mime");
                 }
                 request.Method = Method.POST;
 
