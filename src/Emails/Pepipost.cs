@@ -41,7 +41,7 @@ namespace Galravia.Communication.Emails
                 // The array is sized to every entry of requestFiles, but only entries keyed
                 // "attachment" that download are filled; it is cut to those after the loop.
                 requestParameters.attachments = new Attachment[requestFiles.Count];
-                string FileName = string.Empty;
+                string fileLocation = string.Empty;
                 int i = 0;
                 foreach (var file in requestFiles)
                 {
@@ -51,12 +51,12 @@ namespace Galravia.Communication.Emails
                         // fails the send.
                         using (var commonFunctions = new CommonFunctions(configuration))
                         {
-                            FileName = commonFunctions.DownloadFile(file.value);
+                            fileLocation = commonFunctions.DownloadFile(file.value);
                         }
-                        if (!string.IsNullOrWhiteSpace(FileName) && String.Equals(file.key, "attachment", StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrWhiteSpace(fileLocation) && String.Equals(file.key, "attachment", StringComparison.OrdinalIgnoreCase))
                         {
-                            string fileName = Path.GetFileName(FileName);
-                            string fileContent = Convert.ToBase64String(System.IO.File.ReadAllBytes(FileName));
+                            string fileName = Path.GetFileName(fileLocation);
+                            string fileContent = Convert.ToBase64String(System.IO.File.ReadAllBytes(fileLocation));
 
 
                             requestParameters.attachments[i] = new Attachment()
