@@ -32,17 +32,17 @@ namespace Galravia.Communication.Emails
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var client_new = new RestClient("https://emailapi.netcorecloud.net/v5/mail/send");
+                var client = new RestClient("https://emailapi.netcorecloud.net/v5/mail/send");
                 var request = new RestRequest();
                 request.Method = Method.POST;
                 request.AddHeader("api_key", _apiKey);
                 request.AddHeader("content-type", "application/json");
                 var body = JsonConvert.SerializeObject(requestParameters);
                 request.AddParameter("application/json", body, ParameterType.RequestBody);
-                var response_new = client_new.Execute(request);
+                var response = client.Execute(request);
                 try
                 {
-                    return JsonConvert.DeserializeObject<SendResponse>(response_new.Content);
+                    return JsonConvert.DeserializeObject<SendResponse>(response.Content);
                 }
                 catch (Exception ex)
                 {
@@ -75,16 +75,16 @@ namespace Galravia.Communication.Emails
                             {
                                 fileName = service.DownloadFile(requestParameters.attachments);
                             }
-                            var icsContent = System.Convert.ToBase64String(System.IO.File.ReadAllBytes(fileName));
-                            var icsfileName = Path.GetFileName(fileName);
+                            var fileContent = System.Convert.ToBase64String(System.IO.File.ReadAllBytes(fileName));
+                            var attachmentName = Path.GetFileName(fileName);
                             string extension = Path.GetExtension(fileName);
 
                             var mimetype = GetMimeType(extension.TrimStart('.'));
                             attachments.Add(new
                             {
-                                content = icsContent,
+                                content = fileContent,
                                 type = mimetype,
-                                name = icsfileName,
+                                name = attachmentName,
                                 disposition = "attachment"
                             });
                         }
