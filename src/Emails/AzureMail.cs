@@ -10,7 +10,6 @@ using System.Net;
 using Microsoft.Graph;
 using Azure.Identity;
 using Microsoft.Graph.Models;
-using Microsoft.Graph.Me.SendMail;
 using System.IO;
 using Microsoft.Extensions.Configuration;
 using Galravia.Communication.Models.Emails.Azure;
@@ -40,7 +39,6 @@ namespace Galravia.Communication.Emails
         }
         public async Task<ResponseMessage> Send(RequestParameters requestParameters, List<Request> requestFiles)
         {
-            var responseModel = new ResponseMessage();          
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -84,17 +82,17 @@ namespace Galravia.Communication.Emails
                     .PostAsync(message);              
                 if (requestParameters.attachment != null)
                 {
-                    foreach (string files in requestParameters.attachment)
+                    foreach (string file in requestParameters.attachment)
                     {
-                        var fs = System.IO.File.ReadAllBytes(files);
-                        FileInfo fi = new FileInfo(files);
+                        var fileBytes = System.IO.File.ReadAllBytes(file);
+                        FileInfo fi = new FileInfo(file);
                         var attachmentItem = new Microsoft.Graph.Users.Item.Messages.Item.Attachments.CreateUploadSession.CreateUploadSessionPostRequestBody
                         {
                             AttachmentItem = new AttachmentItem
                             {
                                 AttachmentType = Microsoft.Graph.Models.AttachmentType.File,
                                 Name = fi.Name,
-                                Size = fs.Length,
+                                Size = fileBytes.Length,
                             },
                         };
                         var uploadSession = await graphClient
@@ -104,14 +102,14 @@ namespace Galravia.Communication.Emails
                             .CreateUploadSession
                             .PostAsync(attachmentItem);
                         int maxSliceSize = 320 * 1024; // 320 KB
-                        using (var stream = new MemoryStream(fs))
+                        using (var stream = new MemoryStream(fileBytes))
                         {
                             stream.Position = 0; // Ensure stream position is reset           
                             var fileUploadTask = new LargeFileUploadTask<Microsoft.Graph.Models.FileAttachment>(
                                 uploadSession,
                                 stream,
                                 maxSliceSize);
-                            var uploadResult = await fileUploadTask.UploadAsync();
+                            await fileUploadTask.UploadAsync();
                         }
                     }
                     // Send the email
