@@ -80,10 +80,10 @@ namespace Galravia.Communication.ChatMode
                     // The sender signs in with a username and password under the app's client ID,
                     // so the chat and message are posted as that user, not as the app.
                     credential = new UsernamePasswordCredential(requestParameters.From, _Password, _tenantID, _apiKey);
-                    var _graphClient = new GraphServiceClient(credential);
+                    var graphClient = new GraphServiceClient(credential);
                     // This app-level token is obtained but not passed to the Graph client used
                     // below, and any failure here still aborts the send.
-                    string accesstoken = await GetAuthorizationToken();
+                    await GetAuthorizationToken();
 
                     // Both participants are owners of a one-to-one chat; the sender must be one of
                     // them because the chat is created with the sender's own credential.
@@ -122,7 +122,7 @@ namespace Galravia.Communication.ChatMode
                           }
                     };
 
-                    var chat = await _graphClient.Chats.PostAsync(newChat);
+                    var chat = await graphClient.Chats.PostAsync(newChat);
 
                     string chatID = chat.Id;
                     var chatMessage = new ChatMessage
@@ -135,7 +135,7 @@ namespace Galravia.Communication.ChatMode
                     };
                     // The message counts as sent only when the service returns a message with a
                     // non-empty Id; a null response falls through to the failure text.
-                    if (!string.IsNullOrEmpty((await _graphClient.Chats[chatID].Messages.PostAsync(chatMessage))?.Id))
+                    if (!string.IsNullOrEmpty((await graphClient.Chats[chatID].Messages.PostAsync(chatMessage))?.Id))
                     {
                         responseStatus = new ResponseMessage() { Response = "success" };
                     }
@@ -147,8 +147,7 @@ namespace Galravia.Communication.ChatMode
                 }
                 else
                 {
-                    var ResponseMessage = new ResponseMessage() { Response = "Invalid recipients" };
-                    return ResponseMessage;
+                    return new ResponseMessage() { Response = "Invalid recipients" };
                 }
             }
             catch
