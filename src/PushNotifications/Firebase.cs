@@ -47,11 +47,11 @@ namespace Galravia.Communication.PushNotifications
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                 // The scope limits the token to messaging; a fresh token is requested on every
                 // call, none is cached.
-                string accessToken = ((ITokenAccess)GoogleCredential.FromJson(_jsonstring).CreateScoped("https://www.googleapis.com/auth/firebase.messaging").UnderlyingCredential)
+                string accessToken = GoogleCredential.FromJson(_jsonstring).CreateScoped("https://www.googleapis.com/auth/firebase.messaging").UnderlyingCredential
                     .GetAccessTokenForRequestAsync().Result;
                 return accessToken;
             }
-            catch (Exception ex)
+            catch
             {
                 throw;
             }
@@ -65,7 +65,7 @@ namespace Galravia.Communication.PushNotifications
                 // requesting a token or calling the service.
                 if (!string.IsNullOrWhiteSpace(requestParameters.message.token))
                 {
-                    var _accessToken = GenerateAccessToken().Result;
+                    var accessToken = GenerateAccessToken().Result;
                     try
                     {
                         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
@@ -74,7 +74,7 @@ namespace Galravia.Communication.PushNotifications
                         client.BaseUrl = _baseURL;
                         var request = new RestRequest();
                         request.AddHeader("Content-Type", "application/json");
-                        request.AddHeader("Authorization", "Bearer " + _accessToken);
+                        request.AddHeader("Authorization", "Bearer " + accessToken);
                         request.AddJsonBody(requestParameters);
                         request.Method = Method.POST;
                         // Only the response body comes back, so failures from the service reach
@@ -82,7 +82,7 @@ namespace Galravia.Communication.PushNotifications
                         responseMessage = client.Execute(request).Content;
 
                     }
-                    catch (Exception ex)
+                    catch
                     {
 
                         throw;
@@ -92,7 +92,7 @@ namespace Galravia.Communication.PushNotifications
                     responseMessage = "Invalid recipient.";
                 return responseMessage;
             }
-            catch (Exception ex)
+            catch
             {
                 throw;
             }
