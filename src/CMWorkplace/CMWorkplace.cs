@@ -139,7 +139,7 @@ namespace Galravia.Communication.CMWorkplace
                 request.AddParameter("subject", "Communication Management | CM Workplace | Exception occurred");
                 request.AddParameter("html", emailContent);
                 request.Method = Method.POST;
-                var response = client.Execute(request);
+                client.Execute(request);
 
                 // The caller gets the serialized exception whether or not the support notice was
                 // sent.
